@@ -1,0 +1,15 @@
+using CommunityToolkit.Maui;
+
+namespace AvisosApp;
+
+public static class MauiProgram
+{
+    public static MauiApp CreateMauiApp()
+    {
+        var builder = MauiApp.CreateBuilder();
+        builder
+            .UseMauiApp<App>()
+            .UseMauiCommunityToolkit();
+        return builder.Build();
+    }
+}

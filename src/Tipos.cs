@@ -1,0 +1,13 @@
+namespace AvisosApp;
+
+public enum MotivoMarcaje
+{
+    Entrada,
+    Salida
+}
+
+public enum TipoFirma
+{
+    Presupuesto,
+    Conformidad
+}
