@@ -95,6 +95,11 @@ public static class Consola
                     && fila >= 1 && fila <= (l.ItemsSource?.Cast<object>().Count() ?? 0))
                     accion = () => l.NotifyRowTapped(fila - 1, null);
                 break;
+            case "volver":
+                // The phone's back button.
+                if (telefono.PaginaActual.Navigation.NavigationStack.Count > 1)
+                    accion = () => telefono.PaginaActual.Navigation.PopAsync();
+                break;
             case "dibujar":
                 if (Buscar((e, n) => e is DrawingView) is DrawingView d)
                     accion = () => d.Lines.Add(new DrawingLine { Points = { new PointF(20, 150), new PointF(150, 100), new PointF(280, 160) } });
