@@ -73,7 +73,6 @@ public class PruebasArranque : Prueba
     public void ConSesionMantenidaAbreLosAvisos()
     {
         Preferences.Set("mantenersesioniniciada", true);
-        Preferences.Set("nombre", "Ana Pérez");
         telefono.Arrancar();
         Assert.StartsWith("== AvisosPage", Hacer());
     }
@@ -154,7 +153,9 @@ public class PruebasAviso : Prueba
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Convert.FromBase64String((string)aviso["firmaconformidad"]!)[..4]);
         Assert.Equal(DateTime.Today, ((DateTime)aviso["fechafirmaconformidad"]!).Date);
 
-        Assert.Contains("[Nueva firma]", Hacer("pulsar ButFirmaConformidad"));
+        var vista = Hacer("pulsar ButFirmaConformidad");
+        Assert.Contains("imagenFirma: imagen de", vista);
+        Assert.Contains("[Nueva firma]", vista);
         respuesta = true;
         Assert.DoesNotContain(hoy, Hacer("pulsar Nueva firma", "pulsar Guardar Firma"));
         Assert.Null(AvisoEnServidor(1)["firmaconformidad"]);

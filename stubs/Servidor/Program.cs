@@ -24,7 +24,7 @@ public static class ServidorAvisos
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         var app = builder.Build();
         var datos = JsonSerializer.Deserialize<Datos>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "datos.json")))!;
-        var fichajes = new List<Fichaje>();
+        var fichajes = new List<(Fichaje f, DateTime hora)>();
         var candado = new object();
 
         app.MapPost("/api/login", (Credenciales c) =>
@@ -64,13 +64,13 @@ public static class ServidorAvisos
                 if (!datos.usuarios.Any(x => x.usuario == f.usuario && x.pin == f.pin))
                     return "Usuario o pin no válido";
                 // An entry is open while the user's last record is an Entrada.
-                bool abierta = fichajes.LastOrDefault(x => x.usuario == f.usuario)?.motivo == "Entrada";
+                bool abierta = fichajes.LastOrDefault(x => x.f.usuario == f.usuario).f?.motivo == "Entrada";
                 if (f.motivo == "Entrada" && abierta)
                     return "Ya hay una entrada abierta";
                 if (f.motivo != "Entrada" && !abierta)
                     return "No hay ninguna entrada abierta";
-                fichajes.Add(f);
-                Console.WriteLine($"Fichaje {f.motivo}: {f.usuario} cliente=\"{f.cliente}\" {DateTime.Now:dd/MM/yyyy HH:mm:ss}");
+                fichajes.Add((f, DateTime.Now));
+                Console.WriteLine($"Fichaje {f.motivo}: {f.usuario} cliente=\"{f.cliente}\" {fichajes[^1].hora:dd/MM/yyyy HH:mm:ss}");
                 return "";
             }
         });
