@@ -48,7 +48,7 @@ public class Telefono : SynchronizationContext, IDispatcher, IDispatcherProvider
             servicios = mauiApp.Services;
             Ventana = (Window)((IApplication)mauiApp.Services.GetRequiredService<IApplication>()).CreateWindow(null);
             Ventana.DescendantAdded += (s, e) => { if (e.Element is Page p) p.IsPlatformEnabled = true; };
-            ((NavigationPage)Ventana.Page!).CurrentPage.IsPlatformEnabled = true;
+            PaginaActual.IsPlatformEnabled = true;
             var contexto = new MauiContext(this);
             Ventana.Handler = new ManejadorVentana(contexto);
             Ventana.Page!.Handler = new ManejadorPagina();
