@@ -10,11 +10,13 @@ public partial class AvisoPage : ContentPage
 	{
 		InitializeComponent();
         this.item = item;
+		txtNotas.Text = item.notas;
     }
 	protected override void OnAppearing()
 	{
 		// Repaints on every appearance, so returning from FirmaPage shows any signature dates it
-		// set on the shared item.
+		// set on the shared item. The notes are filled once, in the constructor, so text typed
+		// before opening FirmaPage is kept.
 		PintaPantalla();
 	}
 
@@ -28,7 +30,6 @@ public partial class AvisoPage : ContentPage
 		lblFecha.Text = item.fecha.ToString("dd/MM/yy");
 		lblSolicitud.Text = item.solicitud;
 		lblPresupuesto.Text = item.presupuesto;
-		txtNotas.Text = item.notas;
 
 		// A null signature date shows as an empty label rather than a date.
 		lblFechaFirmaConformidad.Text = item.fechafirmaconformidad != null ? item.fechafirmaconformidad.Value.ToString("dd/MM/yy") : "";
@@ -51,9 +52,9 @@ public partial class AvisoPage : ContentPage
 		catch (Exception ex)
 		{
 			await DisplayAlert("Error modificar aviso", ex.Message.ToString(), "Cerrar");
-			// The alert is awaited before rethrowing, and the page is only popped after a
+			// The alert is awaited before returning, and the page is only popped after a
 			// successful save.
-			throw;
+			return;
 		}
 		await this.Navigation.PopAsync();
 	}
@@ -108,7 +109,7 @@ public partial class AvisoPage : ContentPage
 		catch (Exception ex)
 		{
             await DisplayAlert("Error fichaje", ex.Message.ToString(), "Cerrar");
-            throw;
+            return;
 		}
         await DisplayAlert("Fichaje", "Fichaje realizado correctamente", "Cerrar");
     }

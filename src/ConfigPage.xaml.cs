@@ -67,7 +67,7 @@ namespace AvisosApp
             catch (Exception ex)
             {
                 await DisplayAlert("Error fichaje", ex.Message, "Cerrar");
-                throw;
+                return;
             }
             // Reached only when the service returned an empty string and nothing was thrown.
             await DisplayAlert("Fichaje", "Fichaje realizado correctamente", "Cerrar");

@@ -103,8 +103,10 @@ public partial class FirmaPage : ContentPage
                     aviso.fechafirmaconformidad = null;
                     aviso.firmaconformidad = null;
                 }
-                await GrabarAviso();
-                await Navigation.PopAsync();
+                if (await GrabarAviso())
+                {
+                    await Navigation.PopAsync();
+                }
 
                 return;
             }
@@ -113,7 +115,7 @@ public partial class FirmaPage : ContentPage
 
         // The 300x300 request matches the DrawingView size in the page, so the saved image keeps
         // the drawn proportions.
-        var imageStream = await drawingView.GetImageStream(300, 300, new CancellationToken());
+        using var imageStream = await drawingView.GetImageStream(300, 300, new CancellationToken());
         if (imageStream == null)
         {
             await DisplayAlert("Firma", "Error al guardar la firma", "OK");
@@ -130,8 +132,10 @@ public partial class FirmaPage : ContentPage
             aviso.fechafirmaconformidad = DateTime.Now;
             aviso.firmaconformidad = ConvertStreamToByteArray(imageStream);
         }
-        await GrabarAviso();
-        await Navigation.PopAsync();
+        if (await GrabarAviso())
+        {
+            await Navigation.PopAsync();
+        }
     }
     /// <summary>
     /// Blank canvas after confirmation clears both the date and the image for the selected
@@ -158,8 +162,10 @@ public partial class FirmaPage : ContentPage
                     aviso.fechafirmaconformidad = null;
                     aviso.firmaconformidad = null;
                 }
-                await GrabarAviso();
-                await Navigation.PopAsync();
+                if (await GrabarAviso())
+                {
+                    await Navigation.PopAsync();
+                }
 
                 return;
             }
@@ -169,7 +175,7 @@ public partial class FirmaPage : ContentPage
         // only the byte array.
         using (MemoryStream memoryStream = new MemoryStream())
         {
-            Stream mi = await drawingView.GetImageStream(300, 300, new CancellationToken());
+            using Stream mi = await drawingView.GetImageStream(300, 300, new CancellationToken());
 
             if (mi == null)
             {
@@ -191,10 +197,12 @@ public partial class FirmaPage : ContentPage
                 aviso.firmaconformidad = x;
             }
         }
-        // The page closes only after the server call returns; if GrabarAviso rethrows, PopAsync is
+        // The page closes only after the server call returns; if GrabarAviso fails, PopAsync is
         // skipped and the page stays open.
-        await GrabarAviso();
-        await Navigation.PopAsync();
+        if (await GrabarAviso())
+        {
+            await Navigation.PopAsync();
+        }
     }
 
     /// <summary>
@@ -214,7 +222,7 @@ public partial class FirmaPage : ContentPage
         }
     }
 
-    async Task GrabarAviso()
+    async Task<bool> GrabarAviso()
     {
         try
         {
@@ -225,10 +233,11 @@ public partial class FirmaPage : ContentPage
         {
 
             await DisplayAlert("Error modificar aviso",ex.Message,"Cerrar");
-            // Rethrown after the alert so callers never navigate away as if the save succeeded,
+            // False after the alert so callers never navigate away as if the save succeeded,
             // though the notice fields are already changed locally.
-            throw;
+            return false;
         }
+        return true;
 
     }
 

@@ -4,6 +4,8 @@ namespace AvisosApp;
 
 public partial class LoginPage : ContentPage
 {
+    bool sesionComprobada;
+
     public LoginPage()
     {
         InitializeComponent();
@@ -11,15 +13,17 @@ public partial class LoginPage : ContentPage
 
     /// <summary>
     /// If the stay-signed-in flag was saved by an earlier successful login, the login screen is
-    /// skipped and the notices page opens directly.
+    /// skipped and the notices page opens directly, once, so going back from it
+    /// shows this page.
     /// </summary>
     protected override async void OnAppearing()
     {
         base.OnAppearing();
         activityIndicator.IsRunning = false;
         var mantenerSesionIniciada = Preferences.Get("mantenersesioniniciada", false);
-        if (Preferences.Get("mantenersesioniniciada", false))
+        if (!sesionComprobada && Preferences.Get("mantenersesioniniciada", false))
         {
+            sesionComprobada = true;
             Preferences.Set("mantenersesioniniciada", true);
             await Navigation.PushAsync(new AvisosPage());
         }

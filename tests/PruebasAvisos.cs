@@ -127,8 +127,21 @@ public class PruebasAviso : Prueba
     {
         Entrar("ana", "ana123");
         Assert.Contains("Revisar el cuadro eléctrico", Hacer("fila 1"));
-        Assert.StartsWith("== AvisosPage", Hacer("escribir txtNotas Cambiado el diferencial", "pulsar grabarblanco"));
+        Assert.StartsWith("== AvisosPage", Hacer("escribir txtNotas Cambiado el diferencial", "pulsar ButFirmaPresupuesto", "volver", "pulsar grabarblanco"));
         Assert.Equal("Cambiado el diferencial", (string?)AvisoEnServidor(1)["notas"]);
+    }
+
+    [Fact]
+    public void ServidorParadoAvisaYSeQuedaEnLaPagina()
+    {
+        Entrar("ana", "ana123");
+        Hacer("fila 1");
+        servidor.StopAsync().Wait();
+        Assert.StartsWith("== AvisoPage", Hacer("pulsar grabarblanco", "pulsar ButFicharEntrada"));
+        Assert.StartsWith("== Firma Conformidad", Hacer("pulsar ButFirmaConformidad", "dibujar", "pulsar Guardar Firma"));
+        Assert.StartsWith("== ConfigPage", Hacer("volver", "volver", "pulsar configblanco", "pulsar ButFicharSalida"));
+        Assert.Equal(["Error modificar aviso", "Error fichaje", "Error modificar aviso", "Error", "Error fichaje"],
+                     alertas.Select(a => a.Split(':')[0]));
     }
 
     [Fact]

@@ -75,8 +75,9 @@ public class Telefono : SynchronizationContext, IDispatcher, IDispatcherProvider
                 }
                 catch (Exception ex)
                 {
-                    // On a phone an unhandled exception closes the app; here it is shown.
+                    // On a phone an unhandled exception closes the app; here too, after showing it.
                     Console.WriteLine("Excepción: " + ex.Message);
+                    throw;
                 }
             }
         }
