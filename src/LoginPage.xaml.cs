@@ -21,7 +21,7 @@ public partial class LoginPage : ContentPage
         base.OnAppearing();
         activityIndicator.IsRunning = false;
         var mantenerSesionIniciada = Preferences.Get("mantenersesioniniciada", false);
-        if (!sesionComprobada && Preferences.Get("mantenersesioniniciada", false))
+        if (!sesionComprobada && mantenerSesionIniciada)
         {
             sesionComprobada = true;
             Preferences.Set("mantenersesioniniciada", true);
@@ -49,7 +49,6 @@ public partial class LoginPage : ContentPage
         var unfocusedColor = new SolidColorBrush(Color.FromArgb("#c7cdd2"));
         RectangleUsuario.Stroke = EntryUsuario.IsFocused ? focusedColor : unfocusedColor;
         RectangleContraseña.Stroke = EntryContraseña.IsFocused ? focusedColor : unfocusedColor;
-        return;
     }
 
     private void EntryTextChanged(object? sender, TextChangedEventArgs e)
@@ -63,8 +62,7 @@ public partial class LoginPage : ContentPage
         // (length 2) and keeps it disabled.
         LoginButton.IsEnabled =
             ValidateField(EntryUsuario.Text) &&
-            ValidateField(EntryContraseña!.Text);
-        return;
+            ValidateField(EntryContraseña.Text);
     }
 
     /// <summary>
@@ -155,12 +153,12 @@ public partial class LoginPage : ContentPage
                 // failure.
                 LoginRespuestaDto? oLoginRespuesta = JsonSerializer.Deserialize<LoginRespuestaDto>(resultado);
                 Preferences.Set("usuario", oLoginRespuesta!.usuario);
-                Preferences.Set("sufijo", oLoginRespuesta!.sufijo);
-                Preferences.Set("rol", oLoginRespuesta!.rol);
-                Preferences.Set("email", oLoginRespuesta!.email);
-                Preferences.Set("nombre", oLoginRespuesta!.nombre);
-                Preferences.Set("pin", oLoginRespuesta!.pin);
-                Preferences.Set("puesto", oLoginRespuesta!.puesto);
+                Preferences.Set("sufijo", oLoginRespuesta.sufijo);
+                Preferences.Set("rol", oLoginRespuesta.rol);
+                Preferences.Set("email", oLoginRespuesta.email);
+                Preferences.Set("nombre", oLoginRespuesta.nombre);
+                Preferences.Set("pin", oLoginRespuesta.pin);
+                Preferences.Set("puesto", oLoginRespuesta.puesto);
                 activityIndicator.IsRunning = false;
                 return true;
             }
