@@ -110,7 +110,7 @@ public partial class LoginPage : ContentPage
         {
             // The flag is overwritten on every successful login, so leaving the box unchecked
             // clears an earlier choice.
-            if (chkMantenerSesionInicida.IsChecked)
+            if (chkMantenerSesionIniciada.IsChecked)
             {
                 Preferences.Set("mantenersesioniniciada", true);
             }
