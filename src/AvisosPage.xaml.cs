@@ -32,11 +32,11 @@ public partial class AvisosPage : ContentPage
     {
         try
         {
-            WebServices w = new WebServices();
-            string s = await w.DameAvisos();
+            WebServices webServices = new WebServices();
+            string respuesta = await webServices.DameAvisos();
 
             var opciones = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-            ListaAvisos = JsonSerializer.Deserialize<List<Aviso>>(s, opciones)!;
+            ListaAvisos = JsonSerializer.Deserialize<List<Aviso>>(respuesta, opciones)!;
         }
         catch (Exception ex)
         {
@@ -69,8 +69,6 @@ public partial class AvisosPage : ContentPage
         if (e.Item == null)
             return;
 
-        Aviso a = (Aviso)e.Item;
-
-        Navigation.PushAsync(new AvisoPage(a));
+        Navigation.PushAsync(new AvisoPage((Aviso)e.Item));
     }
 }
