@@ -51,7 +51,7 @@ public partial class AvisoPage : ContentPage
 		}
 		catch (Exception ex)
 		{
-			await DisplayAlert("Error modificar aviso", ex.Message.ToString(), "Cerrar");
+			await DisplayAlert("Error modificar aviso", ex.Message, "Cerrar");
 			// The alert is awaited before returning, and the page is only popped after a
 			// successful save.
 			return;
@@ -108,7 +108,7 @@ public partial class AvisoPage : ContentPage
 		}
 		catch (Exception ex)
 		{
-            await DisplayAlert("Error fichaje", ex.Message.ToString(), "Cerrar");
+            await DisplayAlert("Error fichaje", ex.Message, "Cerrar");
             return;
 		}
         await DisplayAlert("Fichaje", "Fichaje realizado correctamente", "Cerrar");
