@@ -1,10 +1,3 @@
-using System;
-using System.Threading.Tasks;
-
-using Microsoft.Maui.Controls;
-using Microsoft.Maui.Graphics.Converters;
-using Microsoft.Maui.Storage;
-
 namespace AvisosApp
 {
     public partial class ConfigPage : ContentPage
@@ -50,10 +43,9 @@ namespace AvisosApp
         {
             try
             {
-                string res;
-                WebServices WS = new WebServices();
+                WebServices webServices = new WebServices();
 
-                res = await WS.Fichar(motivoMarcaje,"");
+                string res = await webServices.Fichar(motivoMarcaje,"");
 
                 // An empty string from the service means success; any other text is the error
                 // message shown to the user.
