@@ -175,26 +175,26 @@ public partial class FirmaPage : ContentPage
         // only the byte array.
         using (MemoryStream memoryStream = new MemoryStream())
         {
-            using Stream mi = await drawingView.GetImageStream(300, 300, new CancellationToken());
+            using Stream imageStream = await drawingView.GetImageStream(300, 300, new CancellationToken());
 
-            if (mi == null)
+            if (imageStream == null)
             {
                 await DisplayAlert("Firma", "Error al guardar la firma", "OK");
                 return;
             }
 
-            mi.CopyTo(memoryStream);
-            byte[] x = memoryStream.ToArray();
+            imageStream.CopyTo(memoryStream);
+            byte[] firma = memoryStream.ToArray();
 
             if (tipoFirma == TipoFirma.Presupuesto)
             {
                 aviso.fechafirmapresupuesto = DateTime.Now;
-                aviso.firmapresupuesto = x;
+                aviso.firmapresupuesto = firma;
             }
             if (tipoFirma == TipoFirma.Conformidad)
             {
                 aviso.fechafirmaconformidad = DateTime.Now;
-                aviso.firmaconformidad = x;
+                aviso.firmaconformidad = firma;
             }
         }
         // The page closes only after the server call returns; if GrabarAviso fails, PopAsync is
